@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
-using WearNTear = global::WearNTear;
 
 namespace WoodFloors2645;
 
