@@ -127,7 +127,6 @@ public class GameObject : Object
 	public int layer { get; set; }
 	public bool activeSelf { get; internal set; } = true;
 	public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-	public GameObject gameObject => this;
 
 	public bool CompareTag(string tag) => this.tag == tag;
 

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using Jotunn.Entities;
 using Jotunn.Managers;
+using UnityEngine;
 using Xunit;
 
 namespace WoodFloors2645.Tests;
@@ -63,6 +64,15 @@ public static class Fresh
 		Host.LoadPlugin(GameFolder);
 		Host.WakeScene();
 		return PieceManager.Instance.Pieces;
+	}
+
+	/// <summary>Wakes a game scene whose prefabs the test changes first.</summary>
+	public static void WakeChangedScene(Action<List<GameObject>> change)
+	{
+		var scene = new GameObject("_NetScene");
+		scene.SetActive(false);
+		change(scene.AddComponent<ZNetScene>().m_prefabs);
+		scene.SetActive(true);
 	}
 
 	public static int Main(string[] args)

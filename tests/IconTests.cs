@@ -106,13 +106,14 @@ public class IconTests
 		if (Fresh.Started(this))
 			return;
 		Host.LoadPlugin(Fresh.GameFolder);
-		var scene = new GameObject("_NetScene");
-		scene.SetActive(false);
-		GameObject woodFloor = scene.AddComponent<ZNetScene>().m_prefabs.Single(p => p.name == "wood_floor");
+		GameObject woodFloor = null;
 		// With no mesh in wood_floor, a ramp has no visual to capture.
-		foreach (MeshRenderer renderer in woodFloor.GetComponentsInChildren<MeshRenderer>(true))
-			UnityEngine.Object.DestroyImmediate(renderer);
-		scene.SetActive(true);
+		Fresh.WakeChangedScene(prefabs =>
+		{
+			woodFloor = prefabs.Single(p => p.name == "wood_floor");
+			foreach (MeshRenderer renderer in woodFloor.GetComponentsInChildren<MeshRenderer>(true))
+				UnityEngine.Object.DestroyImmediate(renderer);
+		});
 
 		Sprite woodFloorIcon = woodFloor.GetComponent<Piece>().m_icon;
 		Assert.All(PieceManager.Instance.Pieces, p => Assert.Same(woodFloorIcon, p.Config.Icon));

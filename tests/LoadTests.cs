@@ -69,10 +69,7 @@ public class LoadTests
 		if (Fresh.Started(this))
 			return;
 		Host.LoadPlugin(Fresh.GameFolder);
-		var scene = new GameObject("_NetScene");
-		scene.SetActive(false);
-		scene.AddComponent<ZNetScene>().m_prefabs.RemoveAll(p => p.name == "wood_floor");
-		scene.SetActive(true);
+		Fresh.WakeChangedScene(prefabs => prefabs.RemoveAll(p => p.name == "wood_floor"));
 
 		Assert.Empty(PieceManager.Instance.Pieces);
 		Assert.Contains("[Error:Wood Ramps] Could not clone vanilla prefab 'wood_floor'.", Fresh.Log.ToString());

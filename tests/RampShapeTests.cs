@@ -32,8 +32,9 @@ public class RampShapeTests
 		var floorWear = woodFloor.GetComponent<WearNTear>();
 		PhysicsMaterial shared = pieces[0].PiecePrefab.GetComponentsInChildren<Collider>(true)[0].material;
 
-		foreach (GameObject ramp in pieces.Select(p => p.PiecePrefab))
+		foreach (var custom in pieces)
 		{
+			GameObject ramp = custom.PiecePrefab;
 			float rise = RiseOf(ramp), slope = MathF.Sqrt(4f + rise * rise);
 			foreach (string child in new[] { "FloorVisual", "FloorCollider" })
 			{
@@ -70,7 +71,7 @@ public class RampShapeTests
 			Assert.True(ramp.GetComponent<ZNetView>().m_persistent);
 			var piece = ramp.GetComponent<Piece>();
 			Assert.False(piece.m_notOnTiltingSurface || piece.m_clipGround || piece.m_groundPiece || piece.m_notOnFloor);
-			Assert.StartsWith("$woodramps_ramp", piece.m_name);
+			Assert.Equal((custom.Config.Name, custom.Config.Description), (piece.m_name, piece.m_description));
 			Assert.Same(ZNetScene.instance.GetPrefab("piece_workbench").GetComponent<CraftingStation>(), piece.m_craftingStation);
 		}
 	}
