@@ -1,6 +1,4 @@
 using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Entities;
 
 namespace WoodFloors2645
 {

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using UnityEngine;
 

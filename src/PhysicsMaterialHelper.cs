@@ -1,4 +1,3 @@
-using Jotunn.Managers;
 using UnityEngine;
 
 namespace WoodFloors2645;

@@ -1,5 +1,3 @@
-using BepInEx;
-using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;

@@ -1,14 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Reflection;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
-using Jotunn.Configs;
-using Jotunn.Entities;
 using Jotunn.Managers;
-using Jotunn.Utils;
 
 namespace WoodFloors2645;
 

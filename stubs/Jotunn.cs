@@ -15,10 +15,6 @@ namespace Jotunn
 	}
 }
 
-// The plug-in imports these two namespaces but calls nothing in them; a namespace exists only with a type.
-namespace Jotunn.Extensions { internal static class Placeholder { } }
-namespace Jotunn.Utils { internal static class Placeholder { } }
-
 namespace Jotunn.Configs
 {
 	public static class PieceTables
