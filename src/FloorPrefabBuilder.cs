@@ -134,7 +134,6 @@ namespace WoodFloors2645
             float deckTop = defaultTop;
             bool captured = false;
 
-            // Rebuild each state group we care about (new first — drives visible top).
             var groups = new List<GameObject>();
             // m_new comes first so that the first pass, which sets deckTop, measures the New
             // state. Groups shared between states are rebuilt only once.

@@ -5,9 +5,6 @@ using Jotunn.Managers;
 
 namespace WoodFloors2645;
 
-// ===============================================================
-//   WEARNTEAR HELPER
-// ===============================================================
 internal static class WearNTearHelper
 {
 	private static readonly FieldInfo CollidersField = typeof(WearNTear).GetField("m_colliders", BindingFlags.Instance | BindingFlags.NonPublic);

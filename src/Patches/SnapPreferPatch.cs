@@ -5,9 +5,9 @@ using UnityEngine;
 
 namespace WoodFloors2645.Patches;
 
-// ===============================================================
-//   SNAP PICKER PATCH — prefer compatible pairs when multiple are in range
-// ===============================================================
+/// <summary>
+/// Prefers compatible snap pairs when several are in range.
+/// </summary>
 [HarmonyPatch(typeof(Player), "FindClosestSnapPoints")]
 internal static class SnapPreferPatch
 {
