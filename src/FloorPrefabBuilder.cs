@@ -154,7 +154,7 @@ namespace WoodFloors2645
 
                 // Rotated variants turn the plank 90° about Y, so the boards run across the slope
                 // instead of along it.
-                Quaternion planeRotation = variant.Rotated
+                Quaternion plankRotation = variant.Rotated
                     ? Quaternion.Euler(0f, 90f, 0f) * groupTemplate.Rotation
                     : groupTemplate.Rotation;
 
@@ -183,10 +183,10 @@ namespace WoodFloors2645
                     segmentSizeZ = slopeLength;
                 }
 
-                Vector3 fitScale = FitScale(groupTemplate, planeRotation, segmentSizeX, segmentSizeZ);
+                Vector3 fitScale = FitScale(groupTemplate, plankRotation, segmentSizeX, segmentSizeZ);
                 // The offset of the mesh bounds centre after scaling and rotation. Its X and Z are
                 // subtracted below so that each plank is centred on its slot.
-                Vector3 scaledPivot = planeRotation * Vector3.Scale(groupTemplate.Mesh.bounds.center, fitScale);
+                Vector3 scaledPivot = plankRotation * Vector3.Scale(groupTemplate.Mesh.bounds.center, fitScale);
 
                 for (int seg = 0; seg < segmentCount; seg++)
                 {
@@ -208,7 +208,7 @@ namespace WoodFloors2645
                     // Y is not offset here, because the vertical pivot is added into deckTop
                     // instead.
                     plank.transform.localPosition = pieceLocal - new Vector3(scaledPivot.x, 0f, scaledPivot.z);
-                    plank.transform.localRotation = planeRotation;
+                    plank.transform.localRotation = plankRotation;
                     plank.transform.localScale = fitScale;
 
                     MeshFilter mf = plank.AddComponent<MeshFilter>();
@@ -225,9 +225,9 @@ namespace WoodFloors2645
                     // Projects each rotated half extent onto Y and sums them. This gives the half
                     // height of the rotated bounds above the mesh centre, so deckTop is the
                     // highest point of the plank.
-                    float ex = Mathf.Abs((planeRotation * new Vector3(halfExtentsScaled.x, 0f, 0f)).y);
-                    float ey = Mathf.Abs((planeRotation * new Vector3(0f, halfExtentsScaled.y, 0f)).y);
-                    float ez = Mathf.Abs((planeRotation * new Vector3(0f, 0f, halfExtentsScaled.z)).y);
+                    float ex = Mathf.Abs((plankRotation * new Vector3(halfExtentsScaled.x, 0f, 0f)).y);
+                    float ey = Mathf.Abs((plankRotation * new Vector3(0f, halfExtentsScaled.y, 0f)).y);
+                    float ez = Mathf.Abs((plankRotation * new Vector3(0f, 0f, halfExtentsScaled.z)).y);
                     deckTop = groupTemplate.Y + scaledPivot.y + ex + ey + ez;
                     captured = true;
                 }

@@ -242,10 +242,10 @@ internal static class IconHelper
     {
         // File names follow the slope label, e.g. label 45 rotated gives
         // "wood_floor_45_rot90.png".
-        string basic = $"wood_floor_{label}";
+        string baseName = $"wood_floor_{label}";
         if (!rotateTexture90)
-            return basic + ".png";
-        return basic + "_rot90.png";
+            return baseName + ".png";
+        return baseName + "_rot90.png";
     }
 
     /// <summary>
@@ -295,10 +295,10 @@ internal static class IconHelper
 
         // Snow / worn / broken / wet overlays of WearNTear are removed; the icon shows only FloorVisual.
         var wearOverlays = new List<GameObject>();
-        var wni = clone.GetComponent<WearNTear>();
-        if (wni != null)
+        var wnt = clone.GetComponent<WearNTear>();
+        if (wnt != null)
         {
-            var healthy = wni.m_new;
+            var healthy = wnt.m_new;
             void AddOverlay(GameObject go)
             {
                 // Skips the healthy mesh, any parent of it and FloorVisual itself, so deleting
@@ -312,12 +312,12 @@ internal static class IconHelper
                 wearOverlays.Add(go);
             }
 
-            AddOverlay(wni.m_snow != null ? wni.m_snow.gameObject : null);
-            AddOverlay(wni.m_snowWorn != null ? wni.m_snowWorn.gameObject : null);
-            AddOverlay(wni.m_snowBroken != null ? wni.m_snowBroken.gameObject : null);
-            AddOverlay(wni.m_worn);
-            AddOverlay(wni.m_broken);
-            AddOverlay(wni.m_wet);
+            AddOverlay(wnt.m_snow != null ? wnt.m_snow.gameObject : null);
+            AddOverlay(wnt.m_snowWorn != null ? wnt.m_snowWorn.gameObject : null);
+            AddOverlay(wnt.m_snowBroken != null ? wnt.m_snowBroken.gameObject : null);
+            AddOverlay(wnt.m_worn);
+            AddOverlay(wnt.m_broken);
+            AddOverlay(wnt.m_wet);
         }
 
         foreach (var overlay in wearOverlays)
@@ -344,12 +344,12 @@ internal static class IconHelper
         }
 
         // Only FloorVisual is kept among the root's children.
-        var detach = new List<GameObject>();
+        var toDestroy = new List<GameObject>();
         for (int i = 0; i < clone.transform.childCount; i++)
         {
             var child = clone.transform.GetChild(i);
             if (child != null && child != visual)
-                detach.Add(child.gameObject);
+                toDestroy.Add(child.gameObject);
         }
 
         // Worn/broken/snow/LOD meshes may also sit under FloorVisual.
@@ -370,11 +370,11 @@ internal static class IconHelper
             {
                 // Names are matched case-insensitively by substring; "lod0" is left in place so
                 // the full-detail mesh survives.
-                detach.Add(t.gameObject);
+                toDestroy.Add(t.gameObject);
             }
         }
 
-        foreach (var go in detach)
+        foreach (var go in toDestroy)
         {
             if (go != null)
                 UnityEngine.Object.DestroyImmediate(go);

@@ -154,16 +154,16 @@ internal static class WearNTearHelper
 		catch { woodPrefab = null; }
 		if (woodPrefab == null && ZNetScene.instance != null) woodPrefab = ZNetScene.instance.GetPrefab("wood_floor");
 		if (woodPrefab == null) return;
-		var workbench = woodPrefab.GetComponent<WearNTear>();
-		if (workbench == null) return;
-		_woodHealth = workbench.m_health > 0f ? workbench.m_health : 400f;
-		_woodMaterial = workbench.m_materialType;
-		_woodSupports = workbench.m_supports;
-		_woodNoRoofWear = workbench.m_noRoofWear;
-		_woodNoSupportWear = workbench.m_noSupportWear;
-		_woodAshDamageImmune = workbench.m_ashDamageImmune;
-		_woodBurnable = workbench.m_burnable;
-		try { _woodDamages = workbench.m_damages; _copiedDamages = true; } catch { _copiedDamages = false; }
-		try { _woodDestroyedEffect = workbench.m_destroyedEffect; _woodHitEffect = workbench.m_hitEffect; _woodSwitchEffect = workbench.m_switchEffect; _copiedEffects = true; } catch { _copiedEffects = false; }
+		var woodWearNTear = woodPrefab.GetComponent<WearNTear>();
+		if (woodWearNTear == null) return;
+		_woodHealth = woodWearNTear.m_health > 0f ? woodWearNTear.m_health : 400f;
+		_woodMaterial = woodWearNTear.m_materialType;
+		_woodSupports = woodWearNTear.m_supports;
+		_woodNoRoofWear = woodWearNTear.m_noRoofWear;
+		_woodNoSupportWear = woodWearNTear.m_noSupportWear;
+		_woodAshDamageImmune = woodWearNTear.m_ashDamageImmune;
+		_woodBurnable = woodWearNTear.m_burnable;
+		try { _woodDamages = woodWearNTear.m_damages; _copiedDamages = true; } catch { _copiedDamages = false; }
+		try { _woodDestroyedEffect = woodWearNTear.m_destroyedEffect; _woodHitEffect = woodWearNTear.m_hitEffect; _woodSwitchEffect = woodWearNTear.m_switchEffect; _copiedEffects = true; } catch { _copiedEffects = false; }
 	}
 }

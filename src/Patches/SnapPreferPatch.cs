@@ -67,8 +67,8 @@ internal static class SnapPreferPatch
 						else if (gRole.Side != SnapRole.Lateral.None && cRole.Side != SnapRole.Lateral.None) score += 6.0f;
 						// A low end meeting a high end continues the slope and earns -6; two
 						// matching ends other than Mid add +4.
-						bool aggressiveConnection = (gRole.SlopeEnd == SnapRole.End.Low && cRole.SlopeEnd == SnapRole.End.High) || (gRole.SlopeEnd == SnapRole.End.High && cRole.SlopeEnd == SnapRole.End.Low);
-						if (aggressiveConnection) score -= 6.0f;
+						bool continuesSlope = (gRole.SlopeEnd == SnapRole.End.Low && cRole.SlopeEnd == SnapRole.End.High) || (gRole.SlopeEnd == SnapRole.End.High && cRole.SlopeEnd == SnapRole.End.Low);
+						if (continuesSlope) score -= 6.0f;
 						else if (gRole.SlopeEnd == cRole.SlopeEnd && gRole.SlopeEnd != SnapRole.End.Mid) score += 4.0f;
 					}
 					if (score < bestScore)
