@@ -130,8 +130,7 @@ namespace WoodFloors2645
 
             float slopeLength = variant.SlopeLength;
             const float deckWidth = HalfSize * 2f;
-            const float defaultTop = DefaultDeckTop;
-            float deckTop = defaultTop;
+            float deckTop = DefaultDeckTop;
             bool captured = false;
 
             var groups = new List<GameObject>();
@@ -168,7 +167,7 @@ namespace WoodFloors2645
                     // Strips about 0.5 m deep along the slope. For example, a slope of 2.83 m
                     // gives 6 segments of about 0.47 m. The minimum of 1 keeps very short slopes
                     // from giving zero segments.
-                    segmentCount = Mathf.Max(1, Mathf.RoundToInt(slopeLength / 0.5f));
+                    segmentCount = Mathf.Max(1, Mathf.RoundToInt(slopeLength / RampVariant.PlankWidth));
                     segmentStep = slopeLength / segmentCount;
                     segmentSizeX = deckWidth;
                     segmentSizeZ = segmentStep;
@@ -177,7 +176,7 @@ namespace WoodFloors2645
                 {
                     // The width is fixed at 2 m, so this is always 4 strips of 0.5 m, each as long
                     // as the whole slope.
-                    segmentCount = Mathf.Max(1, Mathf.RoundToInt(deckWidth / 0.5f));
+                    segmentCount = Mathf.Max(1, Mathf.RoundToInt(deckWidth / RampVariant.PlankWidth));
                     segmentStep = deckWidth / segmentCount;
                     segmentSizeX = segmentStep;
                     segmentSizeZ = slopeLength;
@@ -534,7 +533,6 @@ namespace WoodFloors2645
 
             // Prefer the "New" state group; fall back to the whole root if it yields nothing.
             WearNTear wnt = root.GetComponent<WearNTear>();
-            GameObject newGroup = root;
             if (wnt != null && wnt.m_new != null)
             {
                 Material[][] fromNew = CollectRendererMaterialsOn(wnt.m_new, requireNonNull);
@@ -543,7 +541,7 @@ namespace WoodFloors2645
                     return fromNew;
             }
 
-            return CollectRendererMaterialsOn(newGroup, requireNonNull);
+            return CollectRendererMaterialsOn(root, requireNonNull);
         }
 
         private static Material[][] CollectRendererMaterialsOn(GameObject root, bool requireNonNull)
@@ -647,7 +645,6 @@ namespace WoodFloors2645
 
         private static void BuildSnapPoints(GameObject prefab, Quaternion pitch, float slopeLength, float angleDegrees)
         {
-            const float halfWidth = HalfSize;
             float halfSlope = slopeLength * 0.5f;
 
             int snapCount = 0;
@@ -677,13 +674,13 @@ namespace WoodFloors2645
 
             // High end corners (−Z), then low end corners (+Z).
             AddSnap("$hud_snappoint_top 1",    SnapRole.End.High, SnapRole.Lateral.L,
-                new Vector3( halfWidth, 0f, -halfSlope));
+                new Vector3( HalfSize, 0f, -halfSlope));
             AddSnap("$hud_snappoint_top 2",    SnapRole.End.High, SnapRole.Lateral.R,
-                new Vector3(-halfWidth, 0f, -halfSlope));
+                new Vector3(-HalfSize, 0f, -halfSlope));
             AddSnap("$hud_snappoint_bottom 1", SnapRole.End.Low,  SnapRole.Lateral.L,
-                new Vector3( halfWidth, 0f,  halfSlope));
+                new Vector3( HalfSize, 0f,  halfSlope));
             AddSnap("$hud_snappoint_bottom 2", SnapRole.End.Low,  SnapRole.Lateral.R,
-                new Vector3(-halfWidth, 0f,  halfSlope));
+                new Vector3(-HalfSize, 0f,  halfSlope));
 
             Plugin.Log.LogInfo($"Built {snapCount} corner snappoints for {angleDegrees:0.##}° ramp (thatch HUD names).");
         }

@@ -24,7 +24,6 @@ internal static class IconHelper
     /// </summary>
     internal static Sprite CreateAngledPieceIcon(GameObject prefab, RampVariant variant, string nameHint)
     {
-        float angle = variant.AngleDegrees;
         bool rotatedTexture = variant.Rotated;
 
         try
@@ -58,7 +57,7 @@ internal static class IconHelper
                 return existing;
             }
 
-            Sprite sprite = RenderTopDeckIcon(prefab, angle, nameHint);
+            Sprite sprite = RenderTopDeckIcon(prefab, variant.AngleDegrees, nameHint);
             // The first sprite stored for a label wins; later renders never replace it. Fallback
             // sprites are cached too, since they come back non-null.
             if (sprite != null && !IconsByLabel.ContainsKey(label))
@@ -132,7 +131,7 @@ internal static class IconHelper
             Plugin.Log.LogInfo(
                 $"Rendered inclined top-deck icon '{nameHint}' " +
                 $"(pitch={angleDegrees:0.##}°, cam=Iso*Euler({angleDegrees * 0.5f:0.#},0,0)*Y180, " +
-                $"dist×={1f}, {512}px).");
+                $"dist×={request.DistanceMultiplier}, {request.Width}px).");
             return sprite;
         }
         catch (Exception ex)

@@ -136,7 +136,6 @@ internal static class PieceRegistration
         catch (Exception ex)
         {
             Plugin.Log.LogWarning($"Icon resolve failed for '{pieceName}': {ex.Message}");
-            icon = null;
         }
 
         var config = new PieceConfig
